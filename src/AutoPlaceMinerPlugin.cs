@@ -51,7 +51,7 @@ public sealed class AutoPlaceMinerPlugin : BaseUnityPlugin
         // still works.
         try
         {
-            _harmony.PatchAll(typeof(CameraRollPatch));
+            _harmony.CreateClassProcessor(typeof(CameraRollPatch)).Patch();
         }
         catch (Exception e)
         {
@@ -64,7 +64,7 @@ public sealed class AutoPlaceMinerPlugin : BaseUnityPlugin
     {
         // Removes only the patches applied under this plugin's Harmony id; the null check covers
         // an Awake that never created the instance.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 
     private void Update()
