@@ -123,10 +123,9 @@ public sealed class StorageComponent
     }
 
     /// <summary>
-    /// Puts count items into the slot that holds the item, else into the first empty slot; returns
-    /// how many went in.
+    /// Puts count items into the slot that holds the item, else into the first empty slot.
     /// </summary>
-    public int AddItem(int itemId, int count)
+    public void AddItem(int itemId, int count)
     {
         int free = -1;
         for (int i = 0; i < grids.Length; i++)
@@ -134,13 +133,11 @@ public sealed class StorageComponent
             if (grids[i].itemId == itemId)
             {
                 grids[i].count += count;
-                return count;
+                return;
             }
             if (free < 0 && grids[i].itemId == 0) free = i;
         }
-        if (free < 0) return 0;
-        grids[free] = new Slot { itemId = itemId, count = count };
-        return count;
+        if (free >= 0) grids[free] = new Slot { itemId = itemId, count = count };
     }
 
     public int GetItemCount(int itemId)
