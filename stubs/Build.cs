@@ -6,8 +6,7 @@
  * collider boxes. A preview that passes gets the ids of the live non-oil veins inside its mining
  * rectangle in parameters[2048 + k]: on the 200-unit sphere, centred 10 units behind the machine,
  * 7.75 along forward and 6.25 along right; a vein buried more than 40 below realRadius is out of
- * reach. CreatePrebuilds pays one item per Ok preview, hand
- * first, then package.
+ * reach. CreatePrebuilds pays one item per Ok preview, hand first, then package.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -240,7 +239,7 @@ public sealed class BuildTool_Click : BuildTool
                 itemRequired = 0
             };
             prebuild.InitParametersArray(preview.paramCount);
-            preview.parameters?.CopyTo(prebuild.parameters, 0);
+            preview.parameters.CopyTo(prebuild.parameters, 0);
             preview.objId = -factory.AddPrebuildDataWithComponents(prebuild);
         }
     }
