@@ -2,7 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 
-namespace AutoPlaceMiner
+namespace AutoPlaceMiner.V1
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInProcess("DSPGAME.exe")]

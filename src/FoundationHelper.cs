@@ -134,6 +134,7 @@ internal static class FoundationHelper
         }
 
         bool alreadyDone = true;
+        int needed = 0;
         // Any negative index, or any cell of another reform type, means work remains; only a fully
         // paved square returns without cost.
         for (int i = 0; i < available; i++)
@@ -142,18 +143,17 @@ internal static class FoundationHelper
             if (index < 0 || platforms.GetReformType(index) != FoundationBrushType)
             {
                 alreadyDone = false;
-                break;
+                if (index >= 0) needed++;
             }
         }
         if (alreadyDone) return true;
 
-        // The requirement is available, the number of snapped cells, whether or not some of those
-        // cells are already paved.
+        // The requirement is needed, the number of snapped cells that are not yet paved.
         int itemCount = player.package.GetItemCount(1131) + (player.inhandItemId == 1131 ? player.inhandItemCount : 0);
-        if (itemCount < available)
+        if (itemCount < needed)
         {
             supplyMissing = true;
-            error = $"地基不足（需要 {available}，现有 {itemCount}）";
+            error = $"地基不足（需要 {needed}，现有 {itemCount}）";
             return false;
         }
 
@@ -199,7 +199,7 @@ internal static class FoundationHelper
         }
 
         // 优先消费手上的地基，再消费背包。
-        int remaining = available;
+        int remaining = needed;
         // inc is shared by both takes, and its value is not read afterwards.
         int inc = 0;
         if (player.inhandItemId == 1131 && player.inhandItemCount > 0)
@@ -212,15 +212,15 @@ internal static class FoundationHelper
         {
             int itemId = 1131;
             int count2 = remaining;
-            // The rest comes from the package; itemsUsed is set from available, not from count2.
+            // The rest comes from the package; itemsUsed is set from needed, not from count2.
             player.package.TakeTailItems(ref itemId, ref count2, ref inc, false);
         }
 
-        itemsUsed = available;
+        itemsUsed = needed;
         sandUsed = Mathf.Max(0, required);
 
-        // Records available foundation items as built in the game history.
-        if (GameMain.history != null) GameMain.history.MarkItemBuilt(1131, available);
+        // Records needed foundation items as built in the game history.
+        if (GameMain.history != null) GameMain.history.MarkItemBuilt(1131, needed);
 
         factory.BeginFlattenTerrain();
         return true;

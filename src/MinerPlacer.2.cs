@@ -5,7 +5,7 @@ using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
 
-namespace AutoPlaceMiner
+namespace AutoPlaceMiner.V1
 {
     internal static class MinerPlacer
     {
