@@ -211,9 +211,9 @@ internal static class FoundationHelper
         if (remaining > 0)
         {
             int itemId = 1131;
-            int count2 = remaining;
-            // The rest comes from the package; itemsUsed is set from needed, not from count2.
-            player.package.TakeTailItems(ref itemId, ref count2, ref inc, false);
+            int fromPackage = remaining;
+            // The rest comes from the package; itemsUsed is set from needed, not from fromPackage.
+            player.package.TakeTailItems(ref itemId, ref fromPackage, ref inc, false);
         }
 
         itemsUsed = needed;

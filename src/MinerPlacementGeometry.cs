@@ -132,7 +132,7 @@ internal static class MinerPlacementGeometry
         float lo = 0f;
         // The segment is cut where it crosses any of the six planes ±ext, so there are at most six
         // cuts and seven pieces, which bounds the loop. On each piece the same axes lie outside
-        // the box, so squared distance is a quadratic in t whose minimum, -numerator/equivalent,
+        // the box, so squared distance is a quadratic in t whose minimum, -numerator/denominator,
         // is clamped to the piece. For example, (-2,2,0) to (2,2,0) with ext (1,1,1) splits at t
         // 0.25 and 0.75 and returns 1.
         for (int iter = 0; iter < 7 && lo < 1f; iter++)
@@ -149,18 +149,18 @@ internal static class MinerPlacementGeometry
                 if (b > lo && b < hi) hi = b;
             }
             Vector3 mid = start + delta * ((lo + hi) * 0.5f);
-            float equivalent = 0f;
+            float denominator = 0f;
             float numerator = 0f;
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(mid[i]) <= ext[i]) continue;
                 float bound = mid[i] < 0f ? -ext[i] : ext[i];
-                equivalent += delta[i] * delta[i];
+                denominator += delta[i] * delta[i];
                 numerator += delta[i] * (start[i] - bound);
             }
-            // When the piece's midpoint is inside the box on every axis, equivalent is 0 and t =
+            // When the piece's midpoint is inside the box on every axis, denominator is 0 and t =
             // lo is used; both endpoints were already measured before the loop.
-            float next = equivalent > 0f ? Mathf.Clamp(-numerator / equivalent, lo, hi) : lo;
+            float next = denominator > 0f ? Mathf.Clamp(-numerator / denominator, lo, hi) : lo;
             best = Mathf.Min(best, PointDistanceSquared(start + delta * next, ext));
             lo = hi;
         }

@@ -226,7 +226,7 @@ namespace AutoPlaceMiner.V1
                     if (best == null)
                     {
                         var summary = new List<string>();
-                        foreach (var item2 in rejections) summary.Add($"{item2.Key}×{item2.Value}");
+                        foreach (var pair in rejections) summary.Add($"{pair.Key}×{pair.Value}");
                         AutoPlaceMinerPlugin.Log?.LogWarning("大型采矿机候选位置被原生规则拒绝：" +
                             string.Join(", ", summary) + (reportFailure ? "" : "（快速候选，接着做完整搜索）"));
                         if (reportFailure) AutoPlaceMinerPlugin.Tip("未找到无碰撞的摆放位置");

@@ -321,11 +321,11 @@ namespace AutoPlaceMiner
             {
                 if (list.Count == 0) return false;
                 var placeTimer = System.Diagnostics.Stopwatch.StartNew();
-                bool placed = Place(player, planet, factory, physics, click, item, desc, list, groupCenter, groupRadius, groupVeinCount, autoFoundation, out directSupplyMissing, out directFullCollision, out bool direct, false, batchMode, ghost: false, autoRangeGhost: batchMode);
+                bool placed = Place(player, planet, factory, physics, click, item, desc, list, groupCenter, groupRadius, groupVeinCount, autoFoundation, out directSupplyMissing, out directFullCollision, out bool usedGhost, false, batchMode, ghost: false, autoRangeGhost: batchMode);
                 placeTimer.Stop();
                 if (placed)
                 {
-                    placedAsGhost = direct;
+                    placedAsGhost = usedGhost;
                     AutoPlaceMinerPlugin.VerboseInfo($"大型采矿机使用几何扫描候选完成放置（{list.Count} 个候选）；" +
                         $"几何搜索 {searchTimer.ElapsedMilliseconds}ms，原生校验+放置 {placeTimer.ElapsedMilliseconds}ms");
                 }
@@ -740,12 +740,12 @@ namespace AutoPlaceMiner
                 Candidate best = null;
                 // Holds the native vein count returned by Validate for the current best candidate,
                 // not the geometric TotalCount.
-                int bestTarget = 0;
+                int bestTotal = 0;
                 var conditionCounts = new Dictionary<EBuildCondition, int>();
                 int nativeChecks = 0;
                 int foundationAreas = 0;
-                int foundationTerrainFixes = 0;
-                int foundationCells = 0;
+                int foundationItems = 0;
+                int foundationSand = 0;
                 // Candidates rejected for ground or water conditions; the foundation pass uses
                 // this set to tell terrain failures from other failures.
                 var notOnGround = new HashSet<Candidate>();
@@ -753,7 +753,7 @@ namespace AutoPlaceMiner
                 {
                     // 按覆盖量降序枚举：一旦当前候选不能超过现有最优，后续均不可能更优。
                     if (best != null && (candidate.TargetCount < best.TargetCount
-                        || (candidate.TargetCount == best.TargetCount && candidate.TotalCount <= bestTarget)))
+                        || (candidate.TargetCount == best.TargetCount && candidate.TotalCount <= bestTotal)))
                     {
                         break;
                     }
@@ -790,10 +790,10 @@ namespace AutoPlaceMiner
 
                     if (Validate(validator, check, item, desc, candidate, livePreviewIndex, out int total, out EBuildCondition condition))
                     {
-                        if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && total > bestTarget))
+                        if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && total > bestTotal))
                         {
                             best = candidate;
-                            bestTarget = total;
+                            bestTotal = total;
                         }
                     }
                     else
@@ -826,10 +826,10 @@ namespace AutoPlaceMiner
                         Candidate candidate = candidates[i];
                         if (Validate(validator, check, item, desc, candidate, livePreviewIndex, out int total, out EBuildCondition condition))
                         {
-                            if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && total > bestTarget))
+                            if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && total > bestTotal))
                             {
                                 best = candidate;
-                                bestTarget = total;
+                                bestTotal = total;
                             }
                         }
                         else
@@ -896,7 +896,7 @@ namespace AutoPlaceMiner
                         attempts++;
                         // A failure caused by missing supplies ends the paving pass; any other
                         // failure skips only this candidate.
-                        if (!FoundationHelper.TryPave(planet, factory, player, candidate.Position, foundationSize, out int terrainFixes, out int cells, out bool supplyMissing, out string failure))
+                        if (!FoundationHelper.TryPave(planet, factory, player, candidate.Position, foundationSize, out int itemsUsed, out int sandUsed, out bool supplyMissing, out string failure))
                         {
                             if (supplyMissing)
                             {
@@ -911,8 +911,8 @@ namespace AutoPlaceMiner
                         }
 
                         foundationAreas++;
-                        foundationTerrainFixes += terrainFixes;
-                        foundationCells += cells;
+                        foundationItems += itemsUsed;
+                        foundationSand += sandUsed;
                         // After paving, the candidate is moved to realRadius + 0.2 (the paved
                         // surface), and Position and FinalPosition now coincide.
                         candidate.Position = candidate.Position.normalized * (planet.realRadius + 0.2f);
@@ -925,10 +925,10 @@ namespace AutoPlaceMiner
                         Physics.SyncTransforms();
                         if (Validate(validator, check, item, desc, candidate, livePreviewIndex, out int terrainTotal, out EBuildCondition terrainCondition))
                         {
-                            if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && terrainTotal > bestTarget))
+                            if (best == null || candidate.TargetCount > best.TargetCount || (candidate.TargetCount == best.TargetCount && terrainTotal > bestTotal))
                             {
                                 best = candidate;
-                                bestTarget = terrainTotal;
+                                bestTotal = terrainTotal;
                             }
                         }
                         else
@@ -964,7 +964,7 @@ namespace AutoPlaceMiner
                 // Validation runs again on best because later candidates overwrote the shared
                 // preview. This fills the preview with best's data for CreatePrebuilds or
                 // CreateGhostPrebuild, and also catches changes made by paving.
-                bool nativeValid = Validate(validator, check, item, desc, best, livePreviewIndex, out bestTarget, out _);
+                bool nativeValid = Validate(validator, check, item, desc, best, livePreviewIndex, out bestTotal, out _);
                 if (!nativeValid)
                 {
                     if (reportFailure)
@@ -1050,8 +1050,8 @@ namespace AutoPlaceMiner
                     AutoPlaceMinerPlugin.VerboseInfo("本次原生校验拒绝统计：" + string.Join(", ", counts));
                 }
                 AutoPlaceMinerPlugin.LogInfo($"已放置大型采矿机：预建造 {prebuildId}，位置 {best.Position}，角度 {best.Yaw:0.0}°，" +
-                          $"矿脉群共 {groupVeinCount} 条，本机覆盖当前群 {best.TargetCount} 条，同类型总覆盖 {bestTarget} 条" +
-                          (foundationAreas > 0 ? $"，水中地基 {foundationAreas} 处（地基 {foundationTerrainFixes}，沙土 {foundationCells}）" : ""));
+                          $"矿脉群共 {groupVeinCount} 条，本机覆盖当前群 {best.TargetCount} 条，同类型总覆盖 {bestTotal} 条" +
+                          (foundationAreas > 0 ? $"，水中地基 {foundationAreas} 处（地基 {foundationItems}，沙土 {foundationSand}）" : ""));
                 return true;
                 }
                 finally
@@ -1117,26 +1117,26 @@ namespace AutoPlaceMiner
             {
                 for (int i = 1; i < container.cursor; i++)
                 {
-                    ColliderData item = container.colliderPool[i];
+                    ColliderData collider = container.colliderPool[i];
                     // Empty slots (idType 0) are skipped. Only build colliders and veins count as
                     // obstacles; other non-build colliders do not.
-                    if (item.idType == 0 || (!item.isForBuild && item.objType != EObjectType.Vein))
+                    if (collider.idType == 0 || (!collider.isForBuild && collider.objType != EObjectType.Vein))
                     {
                         continue;
                     }
 
                     // AABB/球实际占用必须完整纳入预筛，否则大型组件只以中心点判断会漏掉边角碰撞。
-                    if (item.shape != EColliderShape.Box && item.shape != EColliderShape.Sphere && item.shape != EColliderShape.Capsule)
+                    if (collider.shape != EColliderShape.Box && collider.shape != EColliderShape.Sphere && collider.shape != EColliderShape.Capsule)
                     {
                         continue;
                     }
                     // Each collider's extent and radius are added to the search radius, so a large
                     // collider whose centre lies outside the area but whose body reaches into it
                     // is still collected.
-                    float maximumOffset = radius + item.ext.magnitude + item.radius;
-                    if ((item.pos - center).sqrMagnitude <= maximumOffset * maximumOffset)
+                    float maximumOffset = radius + collider.ext.magnitude + collider.radius;
+                    if ((collider.pos - center).sqrMagnitude <= maximumOffset * maximumOffset)
                     {
-                        result.Add(item);
+                        result.Add(collider);
                     }
                 }
             }
@@ -1176,10 +1176,10 @@ namespace AutoPlaceMiner
 
                 // Every build collider is turned into a box for the intersection test, whatever
                 // its shape.
-                var first = new MinerPlacementGeometry.Box(transformed);
+                var box = new MinerPlacementGeometry.Box(transformed);
                 foreach (ColliderData obstacle in obstacles)
                 {
-                    if (!MinerPlacementGeometry.Intersects(first, obstacle))
+                    if (!MinerPlacementGeometry.Intersects(box, obstacle))
                     {
                         continue;
                     }
@@ -1288,7 +1288,7 @@ namespace AutoPlaceMiner
             var nearby = CollectNearbyVeins(factory, groupCenter, groupRadius + DirectNearbyRadius, planet.realRadius);
             var local = new List<Vector2>();
             var angleCenters = new List<AngleCenter>();
-            var usedCenters = new List<Vector2>();
+            var window = new List<Vector2>();
             // Projection origin for this call: the group centre scaled to the 200-unit sphere.
             Vector3 fieldReference = groupCenter.normalized * 200f;
             float distanceLimit = player.mecha.buildArea + 1f;
@@ -1344,8 +1344,8 @@ namespace AutoPlaceMiner
                 for (int i = 0; i < local.Count; i++)
                 {
                     float left = local[i].x;
-                    AddRectangleCenters(local, left, usedCenters, angleCenters);
-                    AddRectangleCenters(local, left - FieldHalfWidth * 2f, usedCenters, angleCenters);
+                    AddRectangleCenters(local, left, window, angleCenters);
+                    AddRectangleCenters(local, left - FieldHalfWidth * 2f, window, angleCenters);
                 }
                 if (angleCenters.Count == 0)
                 {
@@ -1701,15 +1701,15 @@ namespace AutoPlaceMiner
                 // Each seed gets an 11 × 11 centre grid (±2.5, step 0.5) times 21 yaw offsets
                 // (±5°, step 0.5), 2,541 evaluations. The +0.001 keeps the upper bound despite
                 // float step error.
-                for (float oldU = -RefineCenterRadius; oldU <= RefineCenterRadius + 0.001f; oldU += FineCenterStep)
+                for (float uOffset = -RefineCenterRadius; uOffset <= RefineCenterRadius + 0.001f; uOffset += FineCenterStep)
                 {
-                    for (float oldV = -RefineCenterRadius; oldV <= RefineCenterRadius + 0.001f; oldV += FineCenterStep)
+                    for (float vOffset = -RefineCenterRadius; vOffset <= RefineCenterRadius + 0.001f; vOffset += FineCenterStep)
                     {
-                        Vector3 fieldCenterWorld = seed.FieldCenter + right * oldU + forward * oldV;
+                        Vector3 fieldCenterWorld = seed.FieldCenter + right * uOffset + forward * vOffset;
                         Vector3 fieldCenterPx = fieldCenterWorld.normalized * 200f;
-                        for (float oldYaw = -RefineAngleRadius; oldYaw <= RefineAngleRadius + 0.001f; oldYaw += FineAngleStep)
+                        for (float yawOffset = -RefineAngleRadius; yawOffset <= RefineAngleRadius + 0.001f; yawOffset += FineAngleStep)
                         {
-                            Candidate candidate = Evaluate(planet, fieldCenterPx, seed.Yaw + oldYaw, nearby, targetGroup, targetType, player.position, distanceSqr);
+                            Candidate candidate = Evaluate(planet, fieldCenterPx, seed.Yaw + yawOffset, nearby, targetGroup, targetType, player.position, distanceSqr);
                             if (candidate != null)
                             {
                                 result.Add(candidate);
@@ -1750,15 +1750,15 @@ namespace AutoPlaceMiner
 
                 foreach (Candidate seed in extendedSeeds)
                 {
-                    for (float oldU = -ExtendedCenterRadius; oldU <= ExtendedCenterRadius + 0.001f; oldU += ExtendedCenterStep)
+                    for (float uOffset = -ExtendedCenterRadius; uOffset <= ExtendedCenterRadius + 0.001f; uOffset += ExtendedCenterStep)
                     {
-                        for (float oldV = -ExtendedCenterRadius; oldV <= ExtendedCenterRadius + 0.001f; oldV += ExtendedCenterStep)
+                        for (float vOffset = -ExtendedCenterRadius; vOffset <= ExtendedCenterRadius + 0.001f; vOffset += ExtendedCenterStep)
                         {
-                            Vector3 fieldCenterWorld = seed.FieldCenter + right * oldU + forward * oldV;
+                            Vector3 fieldCenterWorld = seed.FieldCenter + right * uOffset + forward * vOffset;
                             Vector3 fieldCenterPx = fieldCenterWorld.normalized * 200f;
-                            for (float oldYaw = -ExtendedAngleRadius; oldYaw <= ExtendedAngleRadius + 0.001f; oldYaw += ExtendedAngleStep)
+                            for (float yawOffset = -ExtendedAngleRadius; yawOffset <= ExtendedAngleRadius + 0.001f; yawOffset += ExtendedAngleStep)
                             {
-                                Candidate candidate = Evaluate(planet, fieldCenterPx, seed.Yaw + oldYaw, nearby, targetGroup, targetType, player.position, distanceSqr);
+                                Candidate candidate = Evaluate(planet, fieldCenterPx, seed.Yaw + yawOffset, nearby, targetGroup, targetType, player.position, distanceSqr);
                                 if (candidate != null)
                                 {
                                     result.Add(candidate);
@@ -1884,12 +1884,12 @@ namespace AutoPlaceMiner
             float maximumDistanceSqr = radius * radius;
             // A vein closer to the planet centre than realRadius − 40 is treated as buried; with
             // realRadius 200 the cut-off is 160.
-            float minimumRealRadiusSqr = realRadius - 40f;
+            float minimumHeight = realRadius - 40f;
             for (int i = 1; i < factory.veinCursor && i < veins.Length; i++)
             {
                 ref VeinData vein = ref veins[i];
                 // 只收集有效且未埋在地下的矿脉。
-                if (vein.id != i || vein.amount <= 0 || vein.type == 0 || vein.colliderId <= 0 || vein.pos.magnitude < minimumRealRadiusSqr) continue;
+                if (vein.id != i || vein.amount <= 0 || vein.type == 0 || vein.colliderId <= 0 || vein.pos.magnitude < minimumHeight) continue;
                 if ((vein.pos - center).sqrMagnitude <= maximumDistanceSqr) result.Add(new NearbyVein(vein));
             }
             return result;
@@ -1911,7 +1911,7 @@ namespace AutoPlaceMiner
             Vector3 centerDirection = Vector3.zero;
             int veinCount = 0;
             VeinData[] veins = factory.veinPool;
-            float veinCursorRadiusSqr = planet.realRadius - 40f;
+            float minimumHeight = planet.realRadius - 40f;
             for (int i = 1; i < factory.veinCursor && i < veins.Length; i++)
             {
                 ref VeinData vein = ref veins[i];
@@ -1938,10 +1938,10 @@ namespace AutoPlaceMiner
             {
                 for (int i = 1; i < container.cursor; i++)
                 {
-                    ColliderData item = container.colliderPool[i];
-                    float maximumOffset = obstacleRadius + item.ext.magnitude + item.radius;
-                    if (item.idType == 0 || !item.isForBuild || (item.pos - centerDirection).sqrMagnitude > maximumOffset * maximumOffset) continue;
-                    obstacles.Add(item);
+                    ColliderData collider = container.colliderPool[i];
+                    float maximumOffset = obstacleRadius + collider.ext.magnitude + collider.radius;
+                    if (collider.idType == 0 || !collider.isForBuild || (collider.pos - centerDirection).sqrMagnitude > maximumOffset * maximumOffset) continue;
+                    obstacles.Add(collider);
                 }
             }
 
@@ -1952,7 +1952,7 @@ namespace AutoPlaceMiner
                 if (vein.id != i || vein.amount <= 0 || vein.groupIndex != group) continue;
                 // Only veins deeper than realRadius − 40 qualify, and only those with no miners
                 // attached, so nothing already being mined is moved.
-                if (vein.type != type || vein.colliderId <= 0 || vein.minerCount > 0 || vein.pos.sqrMagnitude < 1f || vein.pos.magnitude >= veinCursorRadiusSqr)
+                if (vein.type != type || vein.colliderId <= 0 || vein.minerCount > 0 || vein.pos.sqrMagnitude < 1f || vein.pos.magnitude >= minimumHeight)
                 {
                     continue;
                 }
@@ -1980,8 +1980,8 @@ namespace AutoPlaceMiner
                             Mathf.Abs(obstacle.ext.y),
                             Mathf.Abs(obstacle.ext.z)) + Vector3.one * obstacle.radius;
                     }
-                    var first = new MinerPlacementGeometry.Box(transformed);
-                    if (MinerPlacementGeometry.Intersects(first, collider))
+                    var box = new MinerPlacementGeometry.Box(transformed);
+                    if (MinerPlacementGeometry.Intersects(box, collider))
                     {
                         blocked = true;
                         break;
@@ -2078,7 +2078,7 @@ namespace AutoPlaceMiner
             // Starting at 35² = 1225 means a vein farther than 35 units is never chosen. Strict
             // less-than keeps the earlier vein on ties.
             float best = 35f * 35f;
-            float minimumRealRadiusSqr = realRadius - 40f;
+            float minimumHeight = realRadius - 40f;
             VeinData[] veins = factory.veinPool;
             for (int i = 1; i < factory.veinCursor && i < veins.Length; i++)
             {
@@ -2088,7 +2088,7 @@ namespace AutoPlaceMiner
                 {
                     continue;
                 }
-                if (!includeBuried && vein.pos.magnitude < minimumRealRadiusSqr)
+                if (!includeBuried && vein.pos.magnitude < minimumHeight)
                 {
                     continue;
                 }
@@ -2128,13 +2128,13 @@ namespace AutoPlaceMiner
 
             Vector3 direction = Vector3.zero;
             int count = 0;
-            float minimumRealRadiusSqr = realRadius - 40f;
+            float minimumHeight = realRadius - 40f;
             VeinData[] veins = factory.veinPool;
             for (int i = 1; i < factory.veinCursor && i < veins.Length; i++)
             {
                 ref VeinData vein = ref veins[i];
                 if (vein.id != i || vein.amount <= 0 || vein.groupIndex != group || vein.type != type || vein.colliderId <= 0 ||
-                    (!includeBuried && vein.pos.magnitude < minimumRealRadiusSqr))
+                    (!includeBuried && vein.pos.magnitude < minimumHeight))
                 {
                     continue;
                 }
@@ -2157,7 +2157,7 @@ namespace AutoPlaceMiner
             {
                 ref VeinData vein = ref veins[i];
                 if (vein.id != i || vein.amount <= 0 || vein.groupIndex != group || vein.type != type || vein.colliderId <= 0 ||
-                    (!includeBuried && vein.pos.magnitude < minimumRealRadiusSqr))
+                    (!includeBuried && vein.pos.magnitude < minimumHeight))
                 {
                     continue;
                 }
@@ -2248,14 +2248,14 @@ namespace AutoPlaceMiner
                 {
                     return hidden;
                 }
-                foreach (BuildPreviewModel item in models)
+                foreach (BuildPreviewModel previewModel in models)
                 {
-                    if (item == null || item.gameObject == null || !item.gameObject.activeSelf)
+                    if (previewModel == null || previewModel.gameObject == null || !previewModel.gameObject.activeSelf)
                     {
                         continue;
                     }
-                    item.gameObject.SetActive(false);
-                    hidden.Add(item.gameObject);
+                    previewModel.gameObject.SetActive(false);
+                    hidden.Add(previewModel.gameObject);
                 }
             }
             catch (Exception ex)
@@ -2273,15 +2273,15 @@ namespace AutoPlaceMiner
         /// </summary>
         private static void RestoreLivePreviewModels(List<GameObject> hidden)
         {
-            foreach (GameObject item in hidden)
+            foreach (GameObject gameObject in hidden)
             {
-                if (item == null)
+                if (gameObject == null)
                 {
                     continue;
                 }
                 try
                 {
-                    item.SetActive(true);
+                    gameObject.SetActive(true);
                 }
                 catch (Exception ex)
                 {
