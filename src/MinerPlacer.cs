@@ -182,7 +182,7 @@ namespace AutoPlaceMiner
                 return;
             }
 
-            PlayerAction_Build action = player?.controller?.actionBuild;
+            PlayerAction_Build action = player.controller?.actionBuild;
             if (action == null || !action.active || action.activeTool != action.clickTool)
             {
                 return;
@@ -416,11 +416,9 @@ namespace AutoPlaceMiner
                 $"兜底网格候选 {candidates.Count} 个（{buildTimer.ElapsedMilliseconds}ms），" +
                 $"兜底最大覆盖 {candidates[0].TargetCount}/{groupVeinCount} 条");
 
-            bool fallbackSupplyMissing = false;
-            bool fallbackFullCollision = false;
             // Only this final attempt reports failures to the player, and only in single mode. In
             // batch mode the build area is widened and ghosts are decided automatically.
-            bool success = Place(player, planet, factory, physics, click, item, desc, candidates, groupCenter, groupRadius, groupVeinCount, autoFoundation, out fallbackSupplyMissing, out fallbackFullCollision, out bool fallbackGhost, !batchMode, batchMode, ghost: false, autoRangeGhost: batchMode);
+            bool success = Place(player, planet, factory, physics, click, item, desc, candidates, groupCenter, groupRadius, groupVeinCount, autoFoundation, out _, out _, out bool fallbackGhost, !batchMode, batchMode, ghost: false, autoRangeGhost: batchMode);
             if (success) ghostPlaced = fallbackGhost;
             return success;
         }
@@ -452,7 +450,7 @@ namespace AutoPlaceMiner
                 return;
             }
 
-            PlayerAction_Build action = player?.controller?.actionBuild;
+            PlayerAction_Build action = player.controller?.actionBuild;
             if (action == null || !action.active || action.activeTool != action.clickTool)
             {
                 return;
@@ -964,8 +962,7 @@ namespace AutoPlaceMiner
                 // Validation runs again on best because later candidates overwrote the shared
                 // preview. This fills the preview with best's data for CreatePrebuilds or
                 // CreateGhostPrebuild, and also catches changes made by paving.
-                bool nativeValid = Validate(validator, check, item, desc, best, livePreviewIndex, out bestTotal, out _);
-                if (!nativeValid)
+                if (!Validate(validator, check, item, desc, best, livePreviewIndex, out bestTotal, out _))
                 {
                     if (reportFailure)
                     {
@@ -1543,14 +1540,14 @@ namespace AutoPlaceMiner
                 return;
             }
 
-            // Twice FieldHalfDepth, the full depth of the rectangle.
-            const float diameter = 15.5f;
+            // The full depth of the rectangle.
+            const float depth = FieldHalfDepth * 2f;
             int start = 0;
             for (int end = 0; end < window.Count; end++)
             {
                 // The start moves forward until the y span from start to end fits the depth. For
                 // example, points at y 0, 5, 16, 20 give counts 1, 2, 2 (y 5–16) and 2 (y 16–20).
-                while (window[end].y - window[start].y > diameter)
+                while (window[end].y - window[start].y > depth)
                 {
                     start++;
                 }
@@ -2025,7 +2022,7 @@ namespace AutoPlaceMiner
                 GameMain.gpuiManager.AlterModel(vein.modelIndex, vein.modelId, id, position, false);
             }
 
-            VeinProto vp = LDB.veins.Select((int)(byte)vein.type);
+            VeinProto vp = LDB.veins.Select((int)vein.type);
             if (vp == null || GameMain.gpuiManager == null)
             {
                 return;
@@ -2077,7 +2074,7 @@ namespace AutoPlaceMiner
             bool found = false;
             // Starting at 35² = 1225 means a vein farther than 35 units is never chosen. Strict
             // less-than keeps the earlier vein on ties.
-            float best = 35f * 35f;
+            float best = TargetGroupRadius * TargetGroupRadius;
             float minimumHeight = realRadius - 40f;
             VeinData[] veins = factory.veinPool;
             for (int i = 1; i < factory.veinCursor && i < veins.Length; i++)
